@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Text.Encodings.Web;
 using System.Text.Json;
@@ -16,6 +17,12 @@ public sealed class DataStore(string directory)
         WriteIndented = true,
         Encoder = JavaScriptEncoder.Create(UnicodeRanges.All)
     };
+
+    private readonly string notesPath = Path.Combine(directory, "notes.json");
+
+    public List<Note> LoadNotes() => File.Exists(notesPath) ? Read<List<Note>>(notesPath, "记事") : [];
+
+    public void SaveNotes(List<Note> notes) => Write(notesPath, notes);
 
     internal static T Read<T>(string path, string what)
     {
