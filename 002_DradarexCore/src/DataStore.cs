@@ -24,6 +24,12 @@ public sealed class DataStore(string directory)
 
     public void SaveNotes(List<Note> notes) => Write(notesPath, notes);
 
+    private readonly string papersPath = Path.Combine(directory, "papers.json");
+
+    public PaperSettings LoadPaperSettings() => File.Exists(papersPath) ? Read<PaperSettings>(papersPath, "论文简报设置") : new PaperSettings();
+
+    public void SavePaperSettings(PaperSettings settings) => Write(papersPath, settings);
+
     internal static T Read<T>(string path, string what)
     {
         try { return JsonSerializer.Deserialize<T>(File.ReadAllText(path), JsonOptions) ?? throw new JsonException(); }
