@@ -6,6 +6,6 @@ public enum SchoolBrowser
     /// First member is zero, so default and unset values mean Automatic.
     /// </summary>
     Automatic,
-    Edge,
     Chrome,
+    Edge,
 }

@@ -12,7 +12,7 @@ public partial class SchoolImportWindow : Window
     readonly Func<string, string> connect;
     readonly BrowserLauncher launcher;
     /// <summary>
-    /// Relies on combo item order matching SchoolBrowser values: Default, Chrome, Edge.
+    /// Relies on combo item order matching SchoolBrowser values: Automatic, Chrome, Edge.
     /// </summary>
     SchoolBrowser SelectedBrowser => (SchoolBrowser)BrowserChoice.SelectedIndex;
 
@@ -68,7 +68,7 @@ public partial class SchoolImportWindow : Window
         try
         {
             var browser = launcher.Open(Connect(), SelectedBrowser);
-            Report("已在" + (browser == SchoolBrowser.Default ? "默认浏览器" : browser.ToString()) + "打开连接页。若还没有扩展，点“安装配套扩展”；安装后刷新连接页，再登录教务系统。", true);
+            Report("已在" + (browser == SchoolBrowser.Automatic ? "默认浏览器" : browser.ToString()) + "打开连接页。若还没有扩展，点“安装配套扩展”；安装后刷新连接页，再登录教务系统。", true);
         }
         catch (Exception error) { Report(error.Message); }
     }

@@ -86,7 +86,7 @@ public sealed class PaperServiceTests
             await PaperService.SendAsync(settings, "", "1. 图神经网络\n作者：A", CancellationToken.None);
             var message = await MimeMessage.LoadAsync(Directory.GetFiles(Path.Combine(mailbox, "new")).Single());
             Assert.Equal("[论文简报] " + DateTime.Today.ToString("yyyy-MM-dd"), message.Subject);
-            Assert.Equal("1. 图神经网络\n作者：A", message.TextBody.ReplaceLineEndings("\n").TrimEnd());
+            Assert.Equal("1. 图神经网络\n作者：A", message.TextBody!.ReplaceLineEndings("\n").TrimEnd());
             Assert.Equal("me@example.com", message.To.Mailboxes.Single().Address);
         }
         finally { smtp.Kill(); }
