@@ -23,7 +23,7 @@ public partial class App : Application
         data = new DataStore(folder);
         store = new TimetableStore(folder);
         bridge = new TimetableBridge(Receive, TimetableBridge.DefaultPort, ReadTerm);
-        pet = new PetWindow(OpenNotes, OpenPapers, ExitApp, () => Report(() => ShowTimetable()));
+        pet = new PetWindow(OpenNotes, OpenPapers, ExitApp, () => Report(() => ShowTimetable()), OpenTravel, OpenAssistantSettings);
         pet.Show();
         var reminders = new DispatcherTimer { Interval = TimeSpan.FromSeconds(20) };
         reminders.Tick += (_, _) => CheckReminders();
@@ -42,6 +42,16 @@ public partial class App : Application
     });
 
     private void OpenPapers() => Report(() => new PapersWindow(data.LoadPaperSettings(), data.SavePaperSettings).Show());
+
+    private void OpenAssistantSettings() => Report(() => new AssistantSettingsWindow(folder).Show());
+
+    /// <summary>Opens the saved assistant address in a browser app window; with none saved, asks for one.</summary>
+    private void OpenTravel() => Report(() =>
+    {
+        var address = AssistantSettingsWindow.ReadAddress(folder);
+        if (address.Length == 0) new AssistantSettingsWindow(folder).Show();
+        else launcher.OpenApp(address);
+    });
 
     private TimetableWindow ShowTimetable()
     {
