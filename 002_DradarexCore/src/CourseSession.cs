@@ -6,7 +6,7 @@ namespace Dradarex.Core;
 /// <summary>一条授课安排或个人日程；时间为当天零点起的分钟数。</summary>
 public sealed class CourseSession
 {
-    private static readonly string[] DayNames = ["周一", "周二", "周三", "周四", "周五", "周六", "周日"];
+    internal static readonly string[] DayNames = ["周一", "周二", "周三", "周四", "周五", "周六", "周日"];
 
     public string Id { get; set; } = Guid.NewGuid().ToString("N");
     public string Title { get; set; } = "";

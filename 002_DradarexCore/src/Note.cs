@@ -14,7 +14,9 @@ public sealed class Note
     public bool Remind { get; set; }
 
     /// <summary>Due in (after, now], so each timer tick shows a reminder once.</summary>
-    public bool IsDue(DateTime after, DateTime now) =>
-        Remind && DateTime.TryParseExact(Time, TimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out var time)
-        && time > after && time <= now;
+    public bool IsDue(DateTime after, DateTime now) => Remind && When is { } time && time > after && time <= now;
+
+    /// <summary>Time as a moment; null when it is blank or not in TimeFormat.</summary>
+    internal DateTime? When =>
+        DateTime.TryParseExact(Time, TimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out var time) ? time : null;
 }

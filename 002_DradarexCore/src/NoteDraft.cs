@@ -20,8 +20,7 @@ public sealed class NoteDraft : INotifyPropertyChanged
         original = note;
         title = note.Title;
         remind = note.Remind;
-        if (DateTime.TryParseExact(note.Time, Note.TimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out var time))
-            (date, clock) = (time.Date, time.ToString("HH:mm"));
+        if (note.When is { } time) (date, clock) = (time.Date, time.ToString("HH:mm"));
     }
 
     public event PropertyChangedEventHandler? PropertyChanged;

@@ -105,9 +105,8 @@ public static class TimetableImporter
     {
         var value = text.Normalize(NormalizationForm.FormKC);
         if (int.TryParse(value, out var day)) return day;
-        var names = "一二三四五六日";
-        return value.Length == 2 && value[0] == '周' ? names.IndexOf(value[1]) + 1
-            : value.Length == 3 && value.StartsWith("星期") ? names.IndexOf(value[2]) + 1 : 0;
+        // 星期一 reads as 周一, the label CourseSession.DayLabel writes; anything else gives 0.
+        return Array.IndexOf(CourseSession.DayNames, value.StartsWith("星期") ? "周" + value[2..] : value) + 1;
     }
 
     private static int Minutes(string hour, string minute, string where)
