@@ -12,9 +12,10 @@ public sealed class BrowserLauncher(Func<SchoolBrowser, string?>? find = null, A
     private readonly Func<SchoolBrowser, string?> find = find ?? FindExecutable;
     /// <summary>
     /// The started process handle is disposed at once; a null return from Process.Start counts as a
-    /// failed launch so the caller moves on.
+    /// failed launch so the caller moves on, except through the shell, which may hand the address to
+    /// a browser that is already running and return no process.
     /// </summary>
-    private readonly Action<ProcessStartInfo> start = start ?? (info => { using var process = Process.Start(info) ?? throw new InvalidOperationException("浏览器未启动。"); });
+    private readonly Action<ProcessStartInfo> start = start ?? (info => { using var process = Process.Start(info); if (process is null && !info.UseShellExecute) throw new InvalidOperationException("浏览器未启动。"); });
 
     public SchoolBrowser Open(string address, SchoolBrowser browser)
     {

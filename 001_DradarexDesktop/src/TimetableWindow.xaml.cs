@@ -78,6 +78,8 @@ public partial class TimetableWindow : Window
         PreviewPanel.Visibility = Visibility.Collapsed;
         Timetable parsed = TimetableImporter.Parse(text, name);
         PlanPanel.Visibility = PeriodsPanel.Visibility = Visibility.Collapsed;
+        // Closing the plan panel unlocks week navigation, as ClosePlans does.
+        Refresh();
         pending = parsed;
         PreviewList.ItemsSource = parsed.Events;
         PreviewSummary.Text = $"「{parsed.Name}」· {parsed.Events.Select(c => c.Title).Distinct().Count()} 门课程 / {parsed.Events.Count} 条授课安排，{parsed.ClassPeriods.Count} 节作息。仅替换课程，保留个人日程和已设置的学期；原课表自动备份。";
