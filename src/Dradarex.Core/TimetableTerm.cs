@@ -1,6 +1,6 @@
 namespace Dradarex.Core;
 
-/// <summary>Save the effective term time facts from top-level timetable setup.</summary>
+/// <summary>The term set in the timetable, as the bridge hands it to the browser extension.</summary>
 public sealed record TimetableTerm(
     string SemesterStart,
     int TotalWeeks,
