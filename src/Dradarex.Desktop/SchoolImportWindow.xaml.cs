@@ -19,7 +19,7 @@ public partial class SchoolImportWindow : Window
     public SchoolImportWindow(string directory, Func<string, string> connect, BrowserLauncher? launcher = null, string? extensionDirectory = null)
     {
         this.connect = connect;
-        // Null paths let the launcher pick browser executables itself.
+        // Null delegates keep the launcher's own browser lookup and Process.Start.
         this.launcher = launcher ?? new(null, null);
         settingsPath = Path.Combine(directory, "dradarex-school-url.txt");
         browserPath = Path.Combine(directory, "dradarex-school-browser.txt");
@@ -120,8 +120,8 @@ public partial class SchoolImportWindow : Window
             if (!File.Exists(Path.Combine(extensionDirectory, "manifest.json"))) throw new FileNotFoundException("未找到扩展，请先完整解压新版 ZIP。");
             // Starts explorer.exe by full path without the shell, with the folder passed as one
             // argument so spaces in the path stay intact.
-            var window = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe");
-            var startInfo = new System.Diagnostics.ProcessStartInfo(window) { UseShellExecute = false };
+            var explorer = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe");
+            var startInfo = new System.Diagnostics.ProcessStartInfo(explorer) { UseShellExecute = false };
             startInfo.ArgumentList.Add(extensionDirectory);
             using var _ = System.Diagnostics.Process.Start(startInfo);
             Report("已打开配套扩展文件夹。请从浏览器扩展管理页加载整个文件夹。", true);

@@ -263,7 +263,7 @@ public partial class TimetableWindow : Window
             Grid.SetColumn(column, day);
             Board.Children.Add(column);
 
-            foreach ((CourseSession course, int slot, int span) in TimetableAxis.Place(daySessions))
+            foreach ((CourseSession course, int lane, int lanes) in TimetableAxis.Place(daySessions))
             {
                 bool personal = table.PersonalPlans.Contains(course);
                 // Two sessions conflict when their half-open minute ranges overlap; one ending at
@@ -289,13 +289,13 @@ public partial class TimetableWindow : Window
                 }
                 if (personal && height >= 110)
                     content.Children.Add(Text("个人日程", 10, ink));
-                TextBlock title = Text(DisplayTitle(course.Title), span > 1 ? 13 : 16, ink, true);
+                TextBlock title = Text(DisplayTitle(course.Title), lanes > 1 ? 13 : 16, ink, true);
                 // Title height is capped to the card height minus padding but never below 18, one
                 // line at the small size.
                 title.MaxHeight = Math.Max(18, Math.Min(height - 16, personal ? 54 : 100));
                 content.Children.Add(title);
                 if (height >= 100 && course.Location.Length > 0)
-                    content.Children.Add(Text("@" + course.Location, span > 1 ? 11 : 14, ink));
+                    content.Children.Add(Text("@" + course.Location, lanes > 1 ? 11 : 14, ink));
                 if (height >= 145)
                     content.Children.Add(Text(course.Clock, 10, ink));
 
@@ -336,16 +336,16 @@ public partial class TimetableWindow : Window
 
                 // Each cell is as tall as the session on the axis, with at least 1 pixel, and is
                 // offset from the top by the start position; overlapping sessions share it in
-                // equal slots.
+                // equal lanes.
                 var cell = new Grid
                 {
                     Height = Math.Max(1, height),
                     VerticalAlignment = VerticalAlignment.Top,
                     Margin = new Thickness(0, axis.Position(course.Start), 0, 0)
                 };
-                for (int i = 0; i < span; i++)
+                for (int i = 0; i < lanes; i++)
                     cell.ColumnDefinitions.Add(new ColumnDefinition());
-                Grid.SetColumn(card, slot);
+                Grid.SetColumn(card, lane);
                 cell.Children.Add(card);
                 column.Children.Add(cell);
             }
