@@ -1,5 +1,5 @@
 namespace Dradarex.Core;
 /// <summary>
-/// Being a record gives it value equality, with-copies, deconstruction and ToString.
+/// The minutes from Start to End and where they sit on the board: Top and Height.
 /// </summary>
 public sealed record TimeSegment( int Start, int End, double Top, double Height );
